@@ -84,7 +84,7 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			// Send Message
-			UInt16 pid = Device.CanProcIDs.RequestID( this.m_SyncTimeout, OnSetPositionTimedOut, m_ID, newPos );
+			Int16 pid = Device.CanProcIDs.RequestID( this.m_SyncTimeout, OnSetPositionTimedOut, m_ID, newPos );
 			byte[] message = MTBTool.ConvertCan29Data( ( byte )m_CanID, ( byte )newPos );
 
             if( !Device.CanPort.SendMessage( CZCom_MessageType.type_Request,

@@ -40,7 +40,7 @@ namespace ZENLELIO.MTB.MicControl
 
             MTBRTCalibrationListSimpleInOut gainCalibration = new MTBRTCalibrationListSimpleInOut();
             gainCalibration.InputUnit = "";
-            gainCalibration.Interpolation = enumCalibrationIterpolationMode.linear_interpolation;
+            gainCalibration.Interpolation = enumCalibrationIterpolationMode.Calibration_Interpolation_Linear;
             gainCalibration.Id = "GainCalibration";
             // Starts with no points. RecalculateMinMax runs after the list is assigned, so the
             // range matches the empty table.

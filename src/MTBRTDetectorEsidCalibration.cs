@@ -64,7 +64,7 @@ namespace ZENLELIO.MTB.MicControl
             // so the range reflects the empty list.
             MTBRTCalibrationListSimpleInOut gainCalibrationObject = new MTBRTCalibrationListSimpleInOut();
             gainCalibrationObject.InputUnit = "";
-            gainCalibrationObject.Interpolation = enumCalibrationIterpolationMode.cimLinear;
+            gainCalibrationObject.Interpolation = enumCalibrationIterpolationMode.Calibration_Interpolation_Linear;
             gainCalibrationObject.Id = "GainCalibration";
 
             gainCalibrationObject.CalibrationDataList = new List<MTBRTCalibrationListSimpleInOutValue>();

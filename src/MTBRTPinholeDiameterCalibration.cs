@@ -26,7 +26,7 @@ namespace ZENLELIO.MTB.MicControl
 
             MTBRTCalibrationListSimpleInOut calList = new MTBRTCalibrationListSimpleInOut();
             calList.InputUnit = "µm";
-            calList.Interpolation = enumCalibrationIterpolationMode.Linear;
+            calList.Interpolation = enumCalibrationIterpolationMode.Calibration_Interpolation_Linear;
             calList.Id = "PinholeDiameterMicrometer";
             calList.CalibrationDataList = new List<MTBRTCalibrationListSimpleInOutValue>();
             calList.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(0.0, 0.0));

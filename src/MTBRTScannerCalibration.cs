@@ -994,13 +994,13 @@ namespace ZENLELIO.MTB.MicControl
                 MTBRTCalibrationListUniqueData uniqueData = null;
                 MTBRTCalibrationListSimpleInOut inOutData = new MTBRTCalibrationListSimpleInOut();
                 inOutData.Id = "AvailableScannerSpeeds";
-                inOutData.Interpolation = ZENLELIO.MTB.Api.enumCalibrationIterpolationMode.LinearInterpolation;
+                inOutData.Interpolation = ZENLELIO.MTB.Api.enumCalibrationIterpolationMode.Calibration_Interpolation_Linear;
                 MTBRTCalibrationListScannerSyntheseData synthData = new MTBRTCalibrationListScannerSyntheseData();
                 MTBRTCalibrationListScannerReadbackData readbackData = new MTBRTCalibrationListScannerReadbackData();
                 MTBRTCalibrationListScannerFrequencyResponseData freqRespData = new MTBRTCalibrationListScannerFrequencyResponseData();
                 MTBRTCalibrationListSimpleInOut dacWaitTimes = new MTBRTCalibrationListSimpleInOut();
                 dacWaitTimes.Id = "DacWaitTimes";
-                dacWaitTimes.Interpolation = ZENLELIO.MTB.Api.enumCalibrationIterpolationMode.LinearInterpolation;
+                dacWaitTimes.Interpolation = ZENLELIO.MTB.Api.enumCalibrationIterpolationMode.Calibration_Interpolation_Linear;
                 // convert
                 for (int i = 0; i < calibrationData.CalibrationList.Length; i++)
                 {
@@ -1088,7 +1088,7 @@ namespace ZENLELIO.MTB.MicControl
                     else if (calibrationData.CalibrationList[i] is MTBRTCalibrationListFrequencyResponse)
                     {
                         MTBRTCalibrationListFrequencyResponse freqResp = calibrationData.CalibrationList[i] as MTBRTCalibrationListFrequencyResponse;
-                        freqResp.FrequencyResponseType = MTBRTFrequencyResponseType.eFrequencyReponseType_MechanicPositionToReadbackVoltage;
+                        freqResp.FrequencyResponseType = Interop.RTWrapperLib.enumFrequencyReponseType.eFrequencyReponseType_MechanicPositionToReadbackVoltage;
                         // A frequency response entry with no data points is dropped, and any entry
                         // that is kept is relabelled as position to readback voltage.
                         if (0 < freqResp.FrequencyResponseData.Count)

@@ -35,19 +35,19 @@ namespace ZENLELIO.MTB.MicControl
         {
             // The reflected bidirectional sawtooth needs synthesis data on every system. The two
             // flyback alternating waveforms need it only when the LSM application flag is set.
-            if (waveform == (int)RtWaveformType.XReflectedBidirectionalSawtoothWaveform)
+            if (waveform == (int)enumScanningWaveform.eScanningWaveform_Triangle)
             {
                 return true;
             }
 
-            if ((m_SystemApplications & SystemApplications.Lsm) != 0)
+            if ((m_SystemApplications & MTBRTSystemApplications.Lsm) != 0)
             {
-                if (waveform == (int)RtWaveformType.XBidirectionalFlyBackAlternatingI)
+                if (waveform == (int)enumScanningWaveform.eScanningWaveform_DoubleFrequencySawTooth)
                 {
                     return true;
                 }
 
-                if (waveform == (int)RtWaveformType.XBidirectionalFlyBackAlternatingII)
+                if (waveform == (int)enumScanningWaveform.eScanningWaveform_SingleFrequencySawTooth)
                 {
                     return true;
                 }
@@ -66,7 +66,7 @@ namespace ZENLELIO.MTB.MicControl
         public override bool NeedReadbackCalibrationData(int waveform)
         {
             // Only the reflected bidirectional sawtooth needs readback calibration.
-            if (waveform == (int)RtWaveformType.XReflectedBidirectionalSawtoothWaveform)
+            if (waveform == (int)enumScanningWaveform.eScanningWaveform_Triangle)
             {
                 return true;
             }
@@ -90,7 +90,7 @@ namespace ZENLELIO.MTB.MicControl
                 return true;
             }
 
-            if ((m_SystemApplications & SystemApplications.Lsm) != 0)
+            if ((m_SystemApplications & MTBRTSystemApplications.Lsm) != 0)
             {
                 if (type == enumFrequencyReponseType.eFrequencyReponseType_ControlVoltageToMechanicPosition)
                 {
@@ -119,7 +119,7 @@ namespace ZENLELIO.MTB.MicControl
             // points.
             switch (waveform)
             {
-                case (int)(RtWaveformType.XReflectedBidirectionalSawtoothWaveform):
+                case (int)(enumScanningWaveform.eScanningWaveform_Triangle):
                     {
                         cao1.AreaOfOperation.Add(new MTBRTCalibrationAreaOfOperationPoint(0.25 * (1.0 - DanpingFactorScan), +DanpingFactorScan));
                         cao1.AreaOfOperation.Add(new MTBRTCalibrationAreaOfOperationPoint(0.25 * (1.0 + DanpingFactorScan), -DanpingFactorScan));
@@ -132,7 +132,7 @@ namespace ZENLELIO.MTB.MicControl
                     }
                     break;
 
-                case (int)(RtWaveformType.XBidirectionalFlyBackAlternatingI):
+                case (int)(enumScanningWaveform.eScanningWaveform_DoubleFrequencySawTooth):
                     {
                         cao1.AreaOfOperation.Add(new MTBRTCalibrationAreaOfOperationPoint(0.25 * (1.0 - DanpingFactorScan), +DanpingFactorScan));
                         cao1.AreaOfOperation.Add(new MTBRTCalibrationAreaOfOperationPoint(0.25 * (1.0 + DanpingFactorScan), -DanpingFactorScan));
@@ -142,7 +142,7 @@ namespace ZENLELIO.MTB.MicControl
                     }
                     break;
 
-                case (int)(RtWaveformType.XBidirectionalFlyBackAlternatingII):
+                case (int)(enumScanningWaveform.eScanningWaveform_SingleFrequencySawTooth):
                     {
                         // In flyback alternating II each half covers only half the range: the
                         // first goes from 0.5*(1+D)=0.927 down to 0.5*(1-D)=0.073, and the second

@@ -73,6 +73,13 @@ namespace Interop.RTWrapperLib
         eRtInterpolationMode_CubicSpline = 3,
     }
 
+    public enum enumScanningWaveform
+    {
+        eScanningWaveform_Triangle,
+        eScanningWaveform_DoubleFrequencySawTooth,
+        eScanningWaveform_SingleFrequencySawTooth,
+    }
+
     [TypeIdentifier("4AA7E5C8-B15C-4227-A88B-83DD4593BADC", "Interop.RTWrapperLib.enumSyntheseType")]
     public enum enumSyntheseType
     {
