@@ -43,6 +43,7 @@ namespace ZENLELIO.MTB.MicControl
             // Runs the derived override before the derived constructor body has executed, so
             // overrides must rely only on base state.
             GenerateDefaultValues(null);
+            IsInitialized = false;
 			path = string.Empty;
 			startSerialNumber = string.Empty;
 		}

@@ -108,7 +108,7 @@ namespace ZENLELIO.MTB.MicControl
           // The type is resolved in the strong-named assembly whose version equals the entry
           // assembly's version. If the versions differ or the class is missing, GetType throws
           // (throwOnError is true), and the catch below turns that into a config-file error.
-          Type instanceType = Type.GetType(String.Format("ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", instanceClassName, Assembly.GetEntryAssembly().GetName().Version), true);
+          Type instanceType = Type.GetType(String.Format("ZENLELIO.MTB.MicControl.{0}, ZENLELIO.MTB.MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", instanceClassName, Assembly.GetEntryAssembly().GetName().Version), true);
           // The health-status class must have a public constructor that takes this device as its
           // only argument, or CreateInstance throws.
           object[] args = new object[] { this };

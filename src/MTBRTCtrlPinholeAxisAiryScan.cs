@@ -98,11 +98,9 @@ namespace ZENLELIO.MTB.MicControl
 			double currPosInSteps = GetPosition ("Steps");
 			//get minimum and maximum steps
 			double minSteps = GetMinPosition ("Steps");
-			// The zero point is half the span, not the midpoint of min and max. The two only agree
-			// when minSteps is 0.
 			double maxSteps = GetMaxPosition ("Steps");
 			//zero position of offset is created in the centre between maximum and minimum
-			double zeroPosition = (maxSteps - minSteps)/2;
+			double zeroPosition = (maxSteps + minSteps)/2;
 			//get the position relative to the centre in steps
 			double currPosRelToZeroPosition = m_AnglePerSteps * (currPosInSteps - zeroPosition);
 			//get the current displacement
@@ -209,7 +207,7 @@ namespace ZENLELIO.MTB.MicControl
 			double maxSteps = GetMaxPosition ("Steps");
 
 			//zero position of offset is created in the centre between maximum and minimum
-			double zeroPosition = (maxSteps - minSteps)/2;
+			double zeroPosition = (maxSteps + minSteps)/2;
 
 			//calculate the lut
 			m_DisplacementLut = new double[(int) (maxSteps - minSteps + 1)];

@@ -509,11 +509,11 @@ namespace ZENLELIO.MTB.MicControl
                 }
             }
 
-            // For the calibrated unit the AD value is derived from the given position, not from
-            // the resolved and clamped relative position.
+            // For the calibrated unit the AD value is derived from the resolved and clamped
+            // position through the calibration curve.
             if (IsCalibrationDataAvailable && unit == m_CalibrationDatas.InputUnit)
             {
-                return (int)Math.Round(this.m_CalibrationDatas.GetOutputFromInput(position));
+                return (int)Math.Round(this.m_CalibrationDatas.GetOutputFromInput(localPosition));
             }
             else
             {

@@ -190,24 +190,23 @@ namespace ZENLELIO.MTB.MicControl
             {
                 MTBRTCalibration calibrationData = CurrentCalibration;
                 version = new Version(1, 0, 1, 0);
-                // The value passed in is the latest version, while each converter only acts when
-                // it receives exactly its own target version. Whatever a converter returns becomes
-                // the result of this method.
-                retval = Convert_1_0_0_0(ref calibrationData, LatestVersion);
+                // Each converter only acts when it receives exactly its own target version.
+                // Whatever a converter returns becomes the result of this method.
+                retval = Convert_1_0_0_0(ref calibrationData, version);
             }
             // Version 1.0.1.0 -> Version 1.0.2.0
             if (version == new Version(1, 0, 1, 0))
             {
                 MTBRTCalibration calibrationData = CurrentCalibration;
                 version = new Version(1, 0, 2, 0);
-                retval = Convert_1_0_1_0(ref calibrationData, LatestVersion);
+                retval = Convert_1_0_1_0(ref calibrationData, version);
             }
             // Version 1.0.2.0 -> Version 1.0.3.0
             if (version == new Version(1, 0, 2, 0))
             {
                 MTBRTCalibration calibrationData = CurrentCalibration;
                 version = new Version(1, 0, 3, 0);
-                retval = Convert_1_0_2_0(ref calibrationData, LatestVersion);
+                retval = Convert_1_0_2_0(ref calibrationData, version);
             }
             
 

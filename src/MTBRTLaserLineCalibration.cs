@@ -276,8 +276,12 @@ namespace ZENLELIO.MTB.MicControl
             // m_CalcIdx to the new entry.
             int idx = GetCalibrationIndexForSerialNumber(serialNumber);
             if (idx == -1)
+            {
                 if (!GenerateStandardCalibrationData(serialNumber))
                     return false;
+            }
+            else
+                m_CalcIdx = idx;
 
             // The entry at m_CalcIdx is replaced with the caller's object, so later changes made
             // through that object affect the stored data.
@@ -555,6 +559,7 @@ namespace ZENLELIO.MTB.MicControl
                 for (int c = 0; c < m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList.Length; c++)
                     if (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[c] is MTBRTCalibrationListSimpleInOut)
                     {
+                        m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[c] = value;
                         return;
                     }
             }

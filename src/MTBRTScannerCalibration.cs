@@ -554,7 +554,8 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
             // check if the necessary calibration exists, if not, add it
-            if (-1 == GetCalibrationIndexForSerialNumber(serialNumber))
+            int calibIndex = GetCalibrationIndexForSerialNumber(serialNumber);
+            if (-1 == calibIndex)
             {
                 // This fails when no template is found, because GenerateDefaultValues then leaves
                 // the object uninitialized.
@@ -562,6 +563,10 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     return false;
                 }
+            }
+            else
+            {
+                m_CalcIdx = calibIndex;
             }
             // A data set without a serial number inherits the one of the slot it replaces.
             if (null == calibrationData.SerialNumber)
