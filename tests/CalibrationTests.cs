@@ -21,6 +21,15 @@ namespace ZENLELIO.MTB.MicControl.Tests
             return unique;
         }
 
+        /// <summary>An in/out curve through the given (input, output) points.</summary>
+        internal static MTBRTCalibrationListSimpleInOut Curve(string inputUnit, params double[] inputsAndOutputs)
+        {
+            MTBRTCalibrationListSimpleInOut curve = new MTBRTCalibrationListSimpleInOut { InputUnit = inputUnit };
+            for (int i = 0; i < inputsAndOutputs.Length; i += 2)
+                curve.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(inputsAndOutputs[i], inputsAndOutputs[i + 1]));
+            return curve;
+        }
+
         internal static void Write(string path, params MTBRTCalibration[] entries)
         {
             MTBRTCalibrationAvailable file = new MTBRTCalibrationAvailable();
@@ -92,9 +101,7 @@ namespace ZENLELIO.MTB.MicControl.Tests
                 Assert.True(calibration.LoadOrCreateCalibration(dir.Path, "L488", null));
                 calibration.DelayOnAttenuator = 1.5;
                 calibration.PixelDelayAttenuator = 3;
-                MTBRTCalibrationListSimpleInOut linearisation = new MTBRTCalibrationListSimpleInOut { InputUnit = "%" };
-                linearisation.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(0, 0));
-                linearisation.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(100, 80));
+                MTBRTCalibrationListSimpleInOut linearisation = Curve("%", 0, 0, 100, 80);
                 calibration.LinearisationList = linearisation;
                 Assert.Same(linearisation, calibration.LinearisationList);
                 Assert.True(calibration.StoreCalibration());
@@ -240,10 +247,7 @@ namespace ZENLELIO.MTB.MicControl.Tests
                 Assert.Equal(700.0, calibration.GetAbsValueFromWaveLength(488.0), 6);
                 Assert.Equal(561.0, calibration.GetWaveLengthFromAbsValue(1600.0), 6);
 
-                MTBRTCalibrationListSimpleInOut wavelengths = new MTBRTCalibrationListSimpleInOut { InputUnit = "nm" };
-                wavelengths.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(400, 100));
-                wavelengths.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(700, 3100));
-                Write(dir.FileOf("OLD"), Entry("", "1.0.0.0", wavelengths));
+                Write(dir.FileOf("OLD"), Entry("", "1.0.0.0", Curve("nm", 400, 100, 700, 3100)));
                 MTBRTVsbsCalibration upgraded = new MTBRTVsbsCalibration();
                 Assert.True(upgraded.LoadOrCreateCalibration(dir.Path, "OLD", null));
                 Assert.Equal(1100.0, upgraded.GetAbsValueFromWaveLength(500.0), 6);

@@ -103,10 +103,7 @@ namespace ZENLELIO.MTB.MicControl.Tests
             MTBRTCtrlDeviceCan29LSM device = NewCanDevice();
             MTBRTCtrlStandAloneCalibratedServoLSM servo = TestKernel.Component<MTBRTCtrlStandAloneCalibratedServoLSM>(device,
                 "<Component Class='MTBRTCtrlStandAloneCalibratedServoLSM' ID='Servo' CanId='5' MinAD='0' MaxAD='4600'><Scale Unit='Steps' Min='0' Max='4600'/></Component>");
-            MTBRTCalibrationListSimpleInOut curve = new MTBRTCalibrationListSimpleInOut { InputUnit = "µm" };
-            curve.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(0, 0));
-            curve.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(460, 4600));
-            servo.SetCalibrationDatas(curve);
+            servo.SetCalibrationDatas(CalibrationTests.Curve("µm", 0, 0, 460, 4600));
             device.CanPort.Handler = message => TestKernel.AnswerServoMoves(device, message);
 
             Assert.True(servo.SetPosition(100.0, "µm", MTBCmdSetModes.Synchronous));
@@ -124,10 +121,7 @@ namespace ZENLELIO.MTB.MicControl.Tests
             MTBRTCtrlDeviceCan29LSM device = NewCanDevice();
             MTBRTCtrlStandAloneCalibratedServoLSM servo = TestKernel.Component<MTBRTCtrlStandAloneCalibratedServoLSM>(device,
                 "<Component Class='MTBRTCtrlStandAloneCalibratedServoLSM' ID='Servo' CanId='5' MinAD='0' MaxAD='1000'><Scale Unit='Steps' Min='0' Max='1000'/><Scale Unit='mm' Min='0' Max='10'/></Component>");
-            MTBRTCalibrationListSimpleInOut curve = new MTBRTCalibrationListSimpleInOut { InputUnit = "nm" };
-            curve.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(600, 1000));
-            curve.CalibrationDataList.Add(new MTBRTCalibrationListSimpleInOutValue(400, 0));
-            servo.SetCalibrationDatas(curve);
+            servo.SetCalibrationDatas(CalibrationTests.Curve("nm", 600, 1000, 400, 0));
             double value;
 
             Assert.True(servo.ConvertPositionUnit("nm", 500, "mm", out value));
