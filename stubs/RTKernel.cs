@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Xml;
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.Simulation;
 
 namespace ZENLELIO.MTB.Simulation
 {
