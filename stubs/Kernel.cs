@@ -206,8 +206,8 @@ namespace ZENLELIO.MTB
         protected MTBCtrlDevice m_Device;
         protected string m_ID;
         protected int m_CanID;
-        protected bool m_IsCan29 = true;
-        protected bool m_UseMonitoringThreads = true;
+        protected bool m_IsCan29;
+        protected bool m_UseMonitoringThreads;
         protected Dictionary<string, MTBCmdSetModes> m_AvailableCmdSetModes = new Dictionary<string, MTBCmdSetModes>();
         protected int m_SyncTimeout = 1000;
         protected int m_IsBusy;
@@ -503,13 +503,11 @@ namespace ZENLELIO.MTB
 
         public double GetScaledValue(int adValue)
         {
-            if (MaxADValue == MinADValue) return MinScaledValue;
             return MinScaledValue + (adValue - MinADValue) * (MaxScaledValue - MinScaledValue) / (MaxADValue - MinADValue);
         }
 
         public int GetADValue(double scaledValue)
         {
-            if (MaxScaledValue == MinScaledValue) return MinADValue;
             return (int)Math.Round(MinADValue + (scaledValue - MinScaledValue) * (MaxADValue - MinADValue) / (MaxScaledValue - MinScaledValue));
         }
     }
