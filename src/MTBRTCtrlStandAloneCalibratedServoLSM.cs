@@ -476,7 +476,7 @@ namespace ZENLELIO.MTB.MicControl
                 // bestimmen der tatsächlichen Position
                 if (m_TargetPosition != Int32.MinValue)
                 {
-                    localPosition = this.m_PositionScales[unit].GetScaledValue(m_TargetPosition) + position;
+                    localPosition = (double)GetScaledPositions(m_TargetPosition)[unit] + position;
                 }
                 else
                 {
@@ -490,7 +490,7 @@ namespace ZENLELIO.MTB.MicControl
                     {
                         positionValue = ReadPosition();
                     }
-                    localPosition = this.m_PositionScales[unit].GetScaledValue(positionValue) + position;
+                    localPosition = (double)GetScaledPositions(positionValue)[unit] + position;
                 }
 
                 // Checken, ob Achse in Grenzen bleibt

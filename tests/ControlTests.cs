@@ -113,6 +113,11 @@ namespace ZENLELIO.MTB.MicControl.Tests
             Assert.Equal(110.0, servo.GetPosition("µm"), 6);
             Assert.Equal(1100.0, servo.GetPosition("Steps"), 6);
             Assert.Equal(110.0, (double)servo.GetScaledPositions(1100)["µm"], 6);
+
+            servo.SetCalibrationDatas(CalibrationTests.Curve("nm", 450, 250, 530, 1300, 610, 2200, 720, 3000));
+            Assert.True(servo.SetPosition(1375, "Steps", MTBCmdSetModes.Synchronous));
+            Assert.True(servo.SetPosition(20, "nm", MTBCmdSetModes.DoSetRelative | MTBCmdSetModes.Synchronous));
+            Assert.Equal(1600.0, servo.GetPosition("Steps"), 6);
         }
 
         [Fact]
