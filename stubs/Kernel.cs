@@ -305,11 +305,11 @@ namespace ZENLELIO.MTB
             m_SettledEvent.Reset();
         }
 
+        /// <summary>Records the position and that the move is over; whoever completes the move signals the settled event.</summary>
         protected void UpdateSettled(int position)
         {
             m_Position = position;
             m_IsBusy = 0;
-            m_SettledEvent.Set();
         }
 
         /// <summary>Waits for the component to settle when the mode asks for it.</summary>
@@ -366,6 +366,7 @@ namespace ZENLELIO.MTB
         protected override bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
         {
             UpdateSettled(position);
+            m_SettledEvent.Set();
             return true;
         }
     }
@@ -425,6 +426,7 @@ namespace ZENLELIO.MTB
         {
             OnTargetPositionChanged(position);
             UpdateSettled(position);
+            m_SettledEvent.Set();
             return true;
         }
 

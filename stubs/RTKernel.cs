@@ -89,12 +89,14 @@ namespace ZENLELIO.MTB.MicControl
         protected void OnSetPositionCompletedRaw(int position)
         {
             UpdateSettled(position);
+            m_SettledEvent.Set();
         }
 
         /// <summary>Runs when no answer came in time: settles where the servo is.</summary>
         protected void OnSetPositionCompleted()
         {
             UpdateSettled(ReadPosition());
+            m_SettledEvent.Set();
         }
 
         protected void OnCan29Error(ushort errorCode, object data)
@@ -151,6 +153,7 @@ namespace ZENLELIO.MTB.MicControl
         protected void OnSetPositionCompleted(object state)
         {
             UpdateSettled(ReadPosition());
+            m_SettledEvent.Set();
         }
 
         protected void OnSetPositionCompletedWithTimeout()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CZCANSRVLib;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.CanApi;
@@ -54,6 +55,29 @@ namespace ZENLELIO.MTB.MicControl.Tests
             Assert.Equal(new byte[] { 3, 4 }, (byte[])device.CanPort.Sent.Last().Data);
             Assert.Equal(4, shutter.ReadPosition());
             Assert.False(shutter.IsBusy);
+        }
+
+        [Fact]
+        public void ShutterReturnsFromEachSynchronousMoveOnlyWhenItHasArrived()
+        {
+            MTBRTCtrlDeviceCan29LSM device = NewCanDevice();
+            MTBCtrlChanger shutter = TestKernel.Component<MTBCtrlChanger>(device, "<Component Class='MTBRTCtrlDeviceShutterLSM' ID='Shutter' CanId='3' MaxPosition='4'/>");
+            byte position = 1;
+            device.CanPort.Handler = message =>
+            {
+                if (message.CmdClass != 25) return ShutterController(device, message, ref position);
+                byte target = 0;
+                CanMessage completed = (CanMessage)ShutterController(device, message, ref target);
+                Task.Delay(5).ContinueWith(t => { position = target; device.CanPort.Receive(completed); });
+                return null;
+            };
+
+            for (int i = 0; i < 40; i++)
+            {
+                Assert.True(shutter.SetPosition(i % 3 + 2, MTBCmdSetModes.Synchronous));
+                Assert.False(shutter.IsBusy);
+                Assert.Equal(i % 3 + 2, shutter.ReadPosition());
+            }
         }
 
         [Fact]
