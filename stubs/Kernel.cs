@@ -157,12 +157,6 @@ namespace ZENLELIO.MTB
         /// <summary>The kernel tells its clients of the change; this stand-in has no clients.</summary>
         public void UpdateComponentIsBusy(string componentId, BusyState state) { }
 
-        /// <summary>This stand-in holds no device descriptors: a text descriptor reads empty.</summary>
-        protected object ReadDescriptorCmd(bool subBus, int descriptor, int index, Type type)
-        {
-            return type == typeof(string) ? string.Empty : null;
-        }
-
         public virtual string GetApplicationName() { return m_ApplicationName; }
         public virtual string GetApplicationVersion() { return m_ApplicationVersion.ToString(CultureInfo.InvariantCulture); }
         public virtual string GetApplicationDate() { return string.Empty; }
@@ -195,6 +189,19 @@ namespace ZENLELIO.MTB
         {
             base.InitFromXML(node, toCompare);
             CanNodeAddress = (short)XmlConfig.Int(node, "CanNodeAddress", 0);
+        }
+
+        /// <summary>
+        /// Reads a text descriptor from the device's controller: the descriptor number, low byte
+        /// first, then the index. The answer is NUL-ended text; with no answer it reads empty.
+        /// The group and command numbers are this stand-in's own.
+        /// </summary>
+        protected object ReadDescriptorCmd(bool subBus, int descriptor, int index, Type type)
+        {
+            object answer;
+            if (!CanPort.SendReadCan29Msg(CanNodeAddress, 0x10, 0x18, 0x02, 0x20, MTBTool.ConvertCan29Data((byte)descriptor, (byte)(descriptor >> 8), (byte)index), out answer, CanProcID, 500))
+                return string.Empty;
+            return MTBTool.ConvertCan29String((byte[])answer, 0);
         }
     }
 

@@ -108,6 +108,13 @@ namespace ZENLELIO.MTB.MicControl.Tests
             device.CanPort.Handler = m => new byte[] { (byte)'S', (byte)'N', (byte)'2' };
             Assert.Equal("SN1", device.GetSerialNumber());
             Assert.Single(device.CanPort.Sent);
+
+            MTBRTCtrlDeviceMainCan29LSM lsm800 = TestKernel.Device<MTBRTCtrlDeviceMainCan29LSM>(new MTBCtrlRoot(), "<Device Name='LSM 800' CanNodeAddress='24'/>");
+            Assert.Equal("", lsm800.GetSerialNumber());
+            lsm800.CanPort.Handler = m => ((byte[])m.Data).SequenceEqual(new byte[] { 0x49, 0x01, 0x01 }) ? new byte[] { (byte)'S', (byte)'N', (byte)'8', 0 } : null;
+            Assert.Equal("SN8", lsm800.GetSerialNumber());
+            Assert.Equal("SN8", lsm800.GetSerialNumber());
+            Assert.Equal(2, lsm800.CanPort.Sent.Count);
         }
 
         [Fact]
