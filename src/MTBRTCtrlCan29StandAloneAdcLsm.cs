@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace ZENLELIO.MTB.MicControl
@@ -22,7 +23,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // Missing elements keep the current value; unparsable ones fall back to the defaults.
             if (node["Factor"] != null)
-                if (!Double.TryParse(node["Factor"].InnerText, out m_Factor)) m_Factor = 1.0;
+                if (!Double.TryParse(node["Factor"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_Factor)) m_Factor = 1.0;
 
             if (node["SubCommand"] != null)
                 if (!Int32.TryParse(node["SubCommand"].InnerText, out m_SubCommand)) m_SubCommand = 32;

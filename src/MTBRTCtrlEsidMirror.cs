@@ -107,16 +107,16 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetToLedPosition()
         {
-            // This goes through the base command, so no simulation thread runs from here. It does
-            // nothing when the mirror is already at the requested position.
+            // The move switches the photodiode off and the LED on. It does nothing when the mirror
+            // is already at the requested position.
             if (m_Position != esidLampOnPosition)
-                base.SetPositionCmd(esidLampOnPosition, MTBCmdSetModes.None, 500);
+                SetPositionCmd(esidLampOnPosition, MTBCmdSetModes.None, 500);
         }
 
         public void SetToDetectorPosition()
         {
             if (m_Position != esidDetectorOnPosition)
-                base.SetPositionCmd(esidDetectorOnPosition, MTBCmdSetModes.None, 500);
+                SetPositionCmd(esidDetectorOnPosition, MTBCmdSetModes.None, 500);
         }
 
         #endregion

@@ -574,7 +574,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             else
             {
-                double inputScaledValue = inputValue;
+                double inputScaledValue = this.m_PositionScales[inputUnit].GetADValue(inputValue);
                 // ggf. Wert auf gültigen Wertebereich beschränken
                 if (inputScaledValue < this.m_PositionScales[inputUnit].MinADValue)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -149,7 +150,7 @@ namespace ZENLELIO.MTB.MicControl.Tests
         {
             MTBRTCtrlDeviceCan29LSM device = NewCanDevice();
             MTBRTCtrlStandAloneCalibratedServoLSM servo = TestKernel.Component<MTBRTCtrlStandAloneCalibratedServoLSM>(device,
-                "<Component Class='MTBRTCtrlStandAloneCalibratedServoLSM' ID='Servo' CanId='5' MinAD='0' MaxAD='1000'><Scale Unit='Steps' Min='0' Max='1000'/><Scale Unit='mm' Min='0' Max='10'/></Component>");
+                "<Component Class='MTBRTCtrlStandAloneCalibratedServoLSM' ID='Servo' CanId='5' MinAD='0' MaxAD='1000'><Scale Unit='Steps' Min='0' Max='1000'/><Scale Unit='mm' Min='0' Max='10'/><Scale Unit='%' Min='0' Max='100'/></Component>");
             servo.SetCalibrationDatas(CalibrationTests.Curve("nm", 600, 1000, 400, 0));
             double value;
 
@@ -161,6 +162,8 @@ namespace ZENLELIO.MTB.MicControl.Tests
             Assert.Equal(1000.0, value, 6);
             Assert.True(servo.ConvertPositionUnit("Steps", 1200, "mm", out value));
             Assert.Equal(10.0, value, 6);
+            Assert.True(servo.ConvertPositionUnit("mm", 2.5, "%", out value));
+            Assert.Equal(25.0, value, 6);
             Assert.False(servo.ConvertPositionUnit("inch", 1, "mm", out value));
 
             Assert.True(servo.SetPosition(500, "nm", MTBCmdSetModes.None));
@@ -278,7 +281,11 @@ namespace ZENLELIO.MTB.MicControl.Tests
         public void AdcReadsWithItsSubCommandAndScalesByItsFactor()
         {
             MTBRTCtrlDeviceCan29LSM device = NewCanDevice();
-            MTBCtrlServo valueRead = TestKernel.Component<MTBCtrlServo>(device, "<Component Class='MTBRTCtrlCan29StandAloneAdcLSM' ID='Adc' CanId='8'><Factor>0.5</Factor></Component>");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            MTBCtrlServo valueRead;
+            try { valueRead = TestKernel.Component<MTBCtrlServo>(device, "<Component Class='MTBRTCtrlCan29StandAloneAdcLSM' ID='Adc' CanId='8'><Factor>0.5</Factor></Component>"); }
+            finally { CultureInfo.CurrentCulture = culture; }
             MTBCtrlServo otherRead = TestKernel.Component<MTBCtrlServo>(device, "<Component Class='MTBRTCtrlCan29StandAloneAdcLSM' ID='Adc2' CanId='8'><Factor>x</Factor><SubCommand>7</SubCommand></Component>");
             device.CanPort.Handler = m => ((byte[])m.Data).Length == 2 ? new byte[] { 8, 0xD0, 0x07 } : new byte[] { 8, 100, 0 };
 
@@ -315,9 +322,11 @@ namespace ZENLELIO.MTB.MicControl.Tests
             Assert.True(mirror.SetPosition(2, MTBCmdSetModes.None));
             WaitUntilSettledAt(2, mirror);
             Assert.Equal(MTBOnOff.On, photoDiode.State);
+            Thread.Sleep(50);
 
             Assert.True(led.SetOnOff(MTBOnOff.On, MTBCmdSetModes.None));
-            Assert.Equal(1, mirror.ReadPosition());
+            WaitUntilSettledAt(1, mirror);
+            Assert.Equal(MTBOnOff.Off, photoDiode.State);
         }
 
         [Fact]
