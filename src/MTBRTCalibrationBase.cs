@@ -98,9 +98,8 @@ namespace ZENLELIO.MTB.MicControl
 				}
 				else
 				{					
-					// An unreadable file is overwritten with defaults.
+					// An unreadable file is kept; the defaults stay in memory until the next store.
 					GenerateDefaultValues(startSerialNumber);
-					calibrations.StoreToFile(path);
 					IsInitialized = true;
 				}
 			}
@@ -312,7 +311,7 @@ namespace ZENLELIO.MTB.MicControl
 			else
 			{
                 GenerateDefaultValues(startSerialNumber);
-				calibrations.StoreToFile(path);
+				if (!File.Exists(path)) calibrations.StoreToFile(path);
 				IsInitialized = true;
 			}
 

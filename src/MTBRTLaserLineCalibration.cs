@@ -93,10 +93,9 @@ namespace ZENLELIO.MTB.MicControl
                 }
                 else //if not succeeded generate default values
                 {
-                    // When the file cannot be read, defaults replace it and are saved over the
-                    // same path, so the previous file content is lost.
+                    // When the file cannot be read, it is kept; the defaults stay in memory until
+                    // the next store.
                     GenerateDefaultValues(m_startSerialNumber);
-                    m_AvailableCalibrations.StoreToFile(m_Path);
                     m_IsInitialized = true;
                     result = true;
                 }
@@ -357,7 +356,8 @@ namespace ZENLELIO.MTB.MicControl
             else //if not succeeded generate default values
             {
                 GenerateDefaultValues(m_startSerialNumber);
-                m_AvailableCalibrations.StoreToFile(m_Path);
+                if (!File.Exists(m_Path))
+                    m_AvailableCalibrations.StoreToFile(m_Path);
                 m_IsInitialized = true;
                 result = true;
             }

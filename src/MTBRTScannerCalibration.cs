@@ -128,8 +128,8 @@ namespace ZENLELIO.MTB.MicControl
                 }
                 else
                 {
+                    // An unreadable file is kept; the defaults stay in memory until the next store.
                     GenerateDefaultValues(m_startSerialNumber);
-                    m_AvailableCalibrations.StoreToFile(m_Path);
                     ret = m_IsInitialized;
                 }
             }
@@ -640,7 +640,10 @@ namespace ZENLELIO.MTB.MicControl
             else
             {
                 GenerateDefaultValues(m_startSerialNumber);
-                m_AvailableCalibrations.StoreToFile(m_Path);
+                if (!File.Exists(m_Path))
+                {
+                    m_AvailableCalibrations.StoreToFile(m_Path);
+                }
                 m_IsInitialized = true;
                 ret = true;
             }

@@ -34,9 +34,9 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Always returns true once the directory exists. A missing, unreadable or empty file is
-        /// replaced by defaults and written back. The version upgrade runs last so that it sees the
-        /// entry m_CalcIdx selects.
+        /// Always returns true once the directory exists. A missing or empty file is replaced by
+        /// defaults and written back; an unreadable one is kept and the defaults stay in memory.
+        /// The version upgrade runs last so that it sees the entry m_CalcIdx selects.
         /// </summary>
         public bool LoadOrCreateCalibration(String pathDirectory, String mtbId, String serialNumber)
         {
@@ -86,8 +86,8 @@ namespace ZENLELIO.MTB.MicControl
                 }
                 else
                 {
+                    // An unreadable file is kept; the defaults stay in memory until the next store.
                     GenerateDefaultValues(m_startSerialNumber);
-                    m_AvailableCalibrations.StoreToFile(m_Path);
 
                     m_IsInitialized = true;
                     Returnvalue = true;
@@ -344,7 +344,10 @@ namespace ZENLELIO.MTB.MicControl
             else
             {
                 GenerateDefaultValues(m_startSerialNumber);
-                m_AvailableCalibrations.StoreToFile(m_Path);
+                if (!File.Exists(m_Path))
+                {
+                    m_AvailableCalibrations.StoreToFile(m_Path);
+                }
 
                 m_IsInitialized = true;
                 Returnvalue = true;

@@ -139,13 +139,27 @@ namespace ZENLELIO.MTB.MicControl.Tests
         }
 
         [Fact]
-        public void CalibrationRewritesAnUnreadableFileAndKeepsAnUnknownSerialNumberInMemory()
+        public void CalibrationKeepsAnUnreadableFileAndAnUnknownSerialNumberInMemory()
         {
             using (TempDirectory dir = new TempDirectory())
             {
+                string[] ids = { "PH", "Scan", "L488", "VSBS" };
                 Directory.CreateDirectory(dir.Path);
-                File.WriteAllText(dir.FileOf("PH"), "not a calibration");
-                Assert.True(new MTBRTPinholeDiameterCalibration().LoadOrCreateCalibration(dir.Path, "PH", "SN1"));
+                foreach (string id in ids)
+                    File.WriteAllText(dir.FileOf(id), "not a calibration");
+                MTBRTPinholeDiameterCalibration unreadable = new MTBRTPinholeDiameterCalibration();
+                Assert.True(unreadable.LoadOrCreateCalibration(dir.Path, "PH", "SN1"));
+                Assert.True(unreadable.ReloadFromFile());
+                MTBRTScannerCalibrationXScanner scanner = new MTBRTScannerCalibrationXScanner();
+                MTBRTLaserLineCalibration laserLine = new MTBRTLaserLineCalibration();
+                MTBRTVsbsCalibration vsbs = new MTBRTVsbsCalibration();
+                scanner.LoadOrCreateCalibration(dir.Path, "Scan", "SN1");
+                laserLine.LoadOrCreateCalibration(dir.Path, "L488", "SN1");
+                vsbs.LoadOrCreateCalibration(dir.Path, "VSBS", "SN1");
+                foreach (IMTBCalibration other in new IMTBCalibration[] { scanner, laserLine, vsbs })
+                    Assert.True(other.ReloadFromFile());
+                Assert.All(ids, id => Assert.Equal("not a calibration", File.ReadAllText(dir.FileOf(id))));
+                Assert.True(unreadable.StoreCalibration());
                 Assert.Contains("SN1", SerialNumbersIn(dir.FileOf("PH")));
 
                 MTBRTPinholeDiameterCalibration calibration = new MTBRTPinholeDiameterCalibration();
