@@ -18,7 +18,7 @@ namespace ZENLELIO.MTB.MicControl
 
 		/// <summary>
 		/// These defaults are used when the Displacement XML node or one of its children is
-		/// missing. A value that fails to parse is overwritten with 0 by TryParse.
+		/// missing, or when a value fails to parse.
 		/// </summary>
 		private double m_RefractionIndex;
 		private double m_PlateThicknesMicroMeter;
@@ -54,15 +54,15 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				if (nodeSensor["RefractionIndex"] != null)
 				{
-					Double.TryParse (nodeSensor["RefractionIndex"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_RefractionIndex);
+					if (!Double.TryParse (nodeSensor["RefractionIndex"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_RefractionIndex)) m_RefractionIndex = 1.0;
 				}
 				if (nodeSensor["PlateThicknesMicroMeter"] != null)
 				{
-					Double.TryParse (nodeSensor["PlateThicknesMicroMeter"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_PlateThicknesMicroMeter);
+					if (!Double.TryParse (nodeSensor["PlateThicknesMicroMeter"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_PlateThicknesMicroMeter)) m_PlateThicknesMicroMeter = 4500.0;
 				}
 				if (nodeSensor["AnglePerSteps"] != null)
 				{
-					Double.TryParse (nodeSensor["AnglePerSteps"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_AnglePerSteps);
+					if (!Double.TryParse (nodeSensor["AnglePerSteps"].InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out m_AnglePerSteps)) m_AnglePerSteps = 0.05;
 				}
 			}
 		}

@@ -340,10 +340,7 @@ namespace ZENLELIO.MTB.MicControl
 	            {
 	                string hlpString;
 	                double val;
-	                // Parsing allows only a decimal point: a sign, exponent or thousands separator
-	                // makes the parse fail, and the result is 0.0. A negative value written by the
-	                // setter therefore reads back as 0.0.
-	                return u.GetValue("DiscriCoarse", out hlpString) && double.TryParse(hlpString, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out val) ? val : 0.0;
+	                return u.GetValue("DiscriCoarse", out hlpString) && double.TryParse(hlpString, NumberStyles.Any, CultureInfo.InvariantCulture, out val) ? val : 0.0;
 	            }).FirstOrDefault();
 	        }
 	        set

@@ -19,6 +19,7 @@ namespace ZENLELIO.MTB.MicControl
         // internal data section
         //-------------------------------
         private static readonly Version LatestVersion = new Version(1, 0, 3, 0);
+        private const int GainLevels = 4;
         
         /// <summary>
         /// General method to generate default values.
@@ -106,8 +107,8 @@ namespace ZENLELIO.MTB.MicControl
                     // check range
                     if (gainIndex < 0)
                         gainIndex = 0;
-                    else if (gainIndex >= currentCalibrationItem.CalibrationUniqueDataValues.Count)
-                        gainIndex = currentCalibrationItem.CalibrationUniqueDataValues.Count - 1;
+                    else if (gainIndex >= GainLevels)
+                        gainIndex = GainLevels - 1;
 
                     string valueString;
                     string key = "NullOffset_" + gainIndex;
@@ -150,8 +151,8 @@ namespace ZENLELIO.MTB.MicControl
                     // check range
                     if (gainIndex < 0)
                         gainIndex = 0;
-                    else if (gainIndex >= currentCalibrationItem.CalibrationUniqueDataValues.Count)
-                        gainIndex = currentCalibrationItem.CalibrationUniqueDataValues.Count - 1;
+                    else if (gainIndex >= GainLevels)
+                        gainIndex = GainLevels - 1;
 
                     // The index is clamped the same way as in GetNullOffset, so a read and a write
                     // with the same index use the same key.
