@@ -183,11 +183,10 @@ namespace ZENLELIO.MTB.MicControl
 			//make sure, that the value with the least difference is found
 			if (stepsIndex > 0)
 			{
-				// The names are reversed: diffLower belongs to the found entry and diffUpper to
-				// the one before it. On a tie, the found entry is kept.
-				double diffLower = Math.Abs (m_DisplacementLut [stepsIndex] - displacement);
-				double diffUpper = Math.Abs (m_DisplacementLut [stepsIndex - 1] - displacement);
-				if (diffLower > diffUpper)
+				// On a tie, the found entry is kept.
+				double diffUpper = Math.Abs (m_DisplacementLut [stepsIndex] - displacement);
+				double diffLower = Math.Abs (m_DisplacementLut [stepsIndex - 1] - displacement);
+				if (diffUpper > diffLower)
 				{
 					stepsIndex--;
 				}

@@ -574,18 +574,18 @@ namespace ZENLELIO.MTB.MicControl
             }
             else
             {
-                double inputScaledValue = this.m_PositionScales[inputUnit].GetADValue(inputValue);
+                double inputADValue = this.m_PositionScales[inputUnit].GetADValue(inputValue);
                 // ggf. Wert auf gültigen Wertebereich beschränken
-                if (inputScaledValue < this.m_PositionScales[inputUnit].MinADValue)
+                if (inputADValue < this.m_PositionScales[inputUnit].MinADValue)
                 {
-                    inputScaledValue = this.m_PositionScales[inputUnit].MinADValue;
+                    inputADValue = this.m_PositionScales[inputUnit].MinADValue;
                 }
-                else if (inputScaledValue > this.m_PositionScales[inputUnit].MaxADValue)
+                else if (inputADValue > this.m_PositionScales[inputUnit].MaxADValue)
                 {
-                    inputScaledValue = this.m_PositionScales[inputUnit].MaxADValue;
+                    inputADValue = this.m_PositionScales[inputUnit].MaxADValue;
                 }
 
-                outputValue = this.m_PositionScales[outputUnit].GetScaledValue((int)Math.Round(inputScaledValue));
+                outputValue = this.m_PositionScales[outputUnit].GetScaledValue((int)Math.Round(inputADValue));
             }
 
             return true;

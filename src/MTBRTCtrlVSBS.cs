@@ -15,7 +15,7 @@ namespace ZENLELIO.MTB.MicControl
     {
         private MTBRTVsbsCalibration m_CalibrationData;
 
-        private string m_CalibrationFilePath;
+        private string m_CalibrationFilesDirectory;
 
         private string m_TransmissionSuccessorID;
         private string m_ReflectionSuccessorID;
@@ -34,15 +34,15 @@ namespace ZENLELIO.MTB.MicControl
 
             // Reset before searching so a failed lookup leaves an empty path and a fresh, empty
             // calibration rather than data from an earlier initialisation.
-            m_CalibrationFilePath = "";
+            m_CalibrationFilesDirectory = "";
             m_CalibrationData = new MTBRTVsbsCalibration();
             MTBRTCalibration tmpCalibration;
 
             // Short-circuit order matters: each step runs only if the previous one succeeded, and
             // the hardware receives data only when a calibration could be loaded or created and
             // then read back. The result of the base initialisation is returned regardless.
-            if (MTBRTCalibrationHelper.FindCalibrationFilesDirectory(this, out m_CalibrationFilePath)
-            &&  m_CalibrationData.LoadOrCreateCalibration(m_CalibrationFilePath, ID, null)
+            if (MTBRTCalibrationHelper.FindCalibrationFilesDirectory(this, out m_CalibrationFilesDirectory)
+            &&  m_CalibrationData.LoadOrCreateCalibration(m_CalibrationFilesDirectory, ID, null)
             && m_CalibrationData.GetCalibration(out tmpCalibration))
             {
                 // Init positions if the calibration exists

@@ -48,18 +48,18 @@ namespace ZENLELIO.MTB.MicControl
             CurrentCalibration.CalibrationInformation.StructureVersion = LatestVersion.ToString(4);
 
             // Create single values ...
-            MTBRTCalibrationListUniqueData rtObject = new MTBRTCalibrationListUniqueData();
+            MTBRTCalibrationListUniqueData uniqueObject = new MTBRTCalibrationListUniqueData();
             // There are four gain levels, 0 to 3, each with its own offset, stored as
             // invariant-culture strings.
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_0", Value = "3700" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_1", Value = "3700" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_2", Value = "3700" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_3", Value = "3700" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "GainCorrection", Value = "0.85" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "Gamma", Value = "7.3" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "BFactor", Value = "8.6E-27" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "FcsVoltage", Value = "900" });
-            rtObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "PhotonCountingVoltage", Value = "900" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_0", Value = "3700" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_1", Value = "3700" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_2", Value = "3700" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "NullOffset_3", Value = "3700" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "GainCorrection", Value = "0.85" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "Gamma", Value = "7.3" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "BFactor", Value = "8.6E-27" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "FcsVoltage", Value = "900" });
+            uniqueObject.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "PhotonCountingVoltage", Value = "900" });
 
             // The gain table starts empty. RecalculateMinMax is called after the list is assigned,
             // so the range reflects the empty list.
@@ -74,7 +74,7 @@ namespace ZENLELIO.MTB.MicControl
             // Slot 0 holds the unique values and slot 1 holds the gain table. The accessors find
             // the unique values by type, not by position.
             CurrentCalibration.CalibrationList = new object[2];
-            CurrentCalibration.CalibrationList[0] = rtObject;
+            CurrentCalibration.CalibrationList[0] = uniqueObject;
             CurrentCalibration.CalibrationList[1] = gainCalibrationObject;
 
             // Set "Initialized.
