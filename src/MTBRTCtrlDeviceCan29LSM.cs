@@ -245,8 +245,6 @@ namespace ZENLELIO.MTB.MicControl
       XmlDocument xmlDoc = new XmlDocument();
       xmlDoc.LoadXml("<Components></Components>");
 
-      // Simulated is read but has no effect on the result, which is always empty.
-      bool isSimulated = Simulated;
       return xmlDoc["Components"].InnerXml;
     }
 
@@ -392,7 +390,7 @@ namespace ZENLELIO.MTB.MicControl
 
       object values;
       // Component indices are one byte, so a device can address at most 256 components.
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)componentIndex);   // miscellaneous, component index
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, componentIndex);   // miscellaneous, component index
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!
@@ -427,7 +425,7 @@ namespace ZENLELIO.MTB.MicControl
       exemplarCount = 0;
 
       object values;
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)componentIndex);   // miscellaneous, component index
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, componentIndex);   // miscellaneous, component index
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!
@@ -464,7 +462,7 @@ namespace ZENLELIO.MTB.MicControl
       isActive = false;
 
       object values;
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)componentIndex, (Byte)exemplarIndex);   // miscellaneous, component index, exemplar index
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, componentIndex, exemplarIndex);   // miscellaneous, component index, exemplar index
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!
@@ -507,7 +505,7 @@ namespace ZENLELIO.MTB.MicControl
       characteristicCount = 0;
 
       object values;
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)componentIndex, (Byte)exemplarIndex);   // miscellaneous, component index, exemplar index
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, componentIndex, exemplarIndex);   // miscellaneous, component index, exemplar index
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!
@@ -543,7 +541,7 @@ namespace ZENLELIO.MTB.MicControl
       characteristic = new Statistic_Characteristic();
 
       object values;
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)componentIndex, (Byte)exemplarIndex, (Byte)characteristicIndex);   // miscellaneous, component index, exemplar index, characteristic index
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, componentIndex, exemplarIndex, characteristicIndex);   // miscellaneous, component index, exemplar index, characteristic index
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!
@@ -596,7 +594,7 @@ namespace ZENLELIO.MTB.MicControl
       typeName = string.Empty;
 
       object value;
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)characteristicType);
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, characteristicType);
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!
@@ -630,7 +628,7 @@ namespace ZENLELIO.MTB.MicControl
       typeUnit = string.Empty;
 
       object value;
-      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, (Byte)characteristicType);
+      byte[] dataToSend = MTBTool.ConvertCan29Data((Byte)0, characteristicType);
       bool r = CanPort.SendReadCan29Msg(
         (Int16)CanNodeAddress,          // can node
         0x10,                           // destination MMI (bits 15 – 8), destination device LSM800 (bits 7 - 0) - 0x10 = MMI; 0x18 = Microscope; 0x1D = Laser!!!

@@ -94,7 +94,7 @@ namespace ZENLELIO.MTB.MicControl
                                                           ( Int16 )SELECTOR.SELECTOR_SERVO_COMMANDS,
                                                           ( Int16 )SELECTOR.SELECTOR_SERVO_START,
                                                          pid,
-                                                         ( object )message ) )
+                                                         message ) )
 			{
 				// The ID is handed back here because no completion will ever arrive to release it.
 				Device.CanProcIDs.ReleaseID( pid );
@@ -124,7 +124,7 @@ namespace ZENLELIO.MTB.MicControl
 												  CMD_CLASS_SERVO_READ, 
 												  (Int16)SELECTOR.SELECTOR_SERVO_COMMANDS, 
 												  (Int16)SELECTOR.SELECTOR_SERVO_READ_STATUS, 
-												  (Object)data, 
+												  data, 
 												  out result, 
 												  device.CanProcID,
 												  0 ) )
@@ -165,7 +165,7 @@ namespace ZENLELIO.MTB.MicControl
 												  CMD_CLASS_SERVO_READ, 
 												  ( Int16 )SELECTOR.SELECTOR_SERVO_COMMANDS, 
 												  ( Int16 )SELECTOR.SELECTOR_SERVO_GET_POSITION, 
-												  ( Object )data, 
+												  data, 
 												  out result, 
 												  Device.CanProcID,
 												  0 ) )
@@ -355,7 +355,7 @@ namespace ZENLELIO.MTB.MicControl
 					}
 					else
 					{
-						Int32 position = (int)data[1];
+						Int32 position = data[1];
 						this.ProcessServoPosition(position);
 					}
 					// A move-completed event ends the transaction, so its process ID is released

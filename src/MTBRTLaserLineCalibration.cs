@@ -576,9 +576,7 @@ namespace ZENLELIO.MTB.MicControl
                 for (int c = 0; c < m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList.Length; c++)
                     if (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[c] is MTBRTCalibrationListSimpleInOut)
                     {
-                        MTBRTCalibrationListSimpleInOut simpleInOut;
-                        simpleInOut = (MTBRTCalibrationListSimpleInOut)m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[c];
-                        return simpleInOut;
+                        return (MTBRTCalibrationListSimpleInOut)m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[c];
                     }
                 return null;
             }

@@ -37,7 +37,7 @@ namespace ZENLELIO.MTB.MicControl
             calList.RecalculateMinMax();
 
             CurrentCalibration.CalibrationList = new object[1];
-            ((object[])CurrentCalibration.CalibrationList)[0] = calList;
+            CurrentCalibration.CalibrationList[0] = calList;
 
             IsInitialized = true;
 
@@ -60,8 +60,7 @@ namespace ZENLELIO.MTB.MicControl
 
             if (current == new Version(1, 0, 0, 0))
             {
-                MTBRTCalibration currentData = CurrentCalibration;
-                ret = Convert_1_0_0_0(currentData, LatestVersion);
+                ret = Convert_1_0_0_0(CurrentCalibration, LatestVersion);
             }
 
             return ret;

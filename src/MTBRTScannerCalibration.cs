@@ -830,7 +830,7 @@ namespace ZENLELIO.MTB.MicControl
                         }
                         // Speeds between the calibrated points come from the list's interpolation
                         // mode, which the conversion sets to linear.
-                        return inOutList.GetOutputFromInput((double)speed);
+                        return inOutList.GetOutputFromInput(speed);
                     }
                 }
             }
@@ -1042,7 +1042,7 @@ namespace ZENLELIO.MTB.MicControl
                             {
                                 MTBRTCalibrationListSimpleInOutValue inOutValue = new MTBRTCalibrationListSimpleInOutValue();
                                 speed++;
-                                inOutValue.Input = (double)speed;
+                                inOutValue.Input = speed;
                                 inOutValue.Output = scannerdata.Frequency;
                                 inOutData.CalibrationDataList.Add(inOutValue);
                             }

@@ -181,8 +181,8 @@ namespace ZENLELIO.MTB.MicControl
             // Slot 0 must hold the wavelength list and slot 1 the unique-data list. The wavelength
             // conversions read slot 0 directly by cast.
             m_AvailableCalibrations.AvailableCalibrations[IdInList].CalibrationList = new object[2];
-            (m_AvailableCalibrations.AvailableCalibrations[IdInList].CalibrationList as object[])[0] = simpleList;
-            (m_AvailableCalibrations.AvailableCalibrations[IdInList].CalibrationList as object[])[1] = uniqueList;
+            m_AvailableCalibrations.AvailableCalibrations[IdInList].CalibrationList[0] = simpleList;
+            m_AvailableCalibrations.AvailableCalibrations[IdInList].CalibrationList[1] = uniqueList;
 
             /*
              * Auf initialisiert setzen
@@ -381,7 +381,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             return
-                ((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[0] as MTBRTCalibrationListSimpleInOut).GetInputFromOutput(absValue);
+                (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[0] as MTBRTCalibrationListSimpleInOut).GetInputFromOutput(absValue);
 
         }
 
@@ -393,7 +393,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             return
-                ((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[0] as MTBRTCalibrationListSimpleInOut).GetOutputFromInput(waveLength);
+                (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[0] as MTBRTCalibrationListSimpleInOut).GetOutputFromInput(waveLength);
 
         }
 
@@ -410,13 +410,13 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            for(int list = 0; list < (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[]).Length; list ++)
+            for(int list = 0; list < m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList.Length; list ++)
             {
-                if((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[list] is MTBRTCalibrationListUniqueData)
+                if(m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[list] is MTBRTCalibrationListUniqueData)
                 {
-                    for(int Idx =0 ; Idx < ((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues.Count; Idx ++)
+                    for(int Idx =0 ; Idx < (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues.Count; Idx ++)
                     {
-                       MTBRTCalibrationUniqueDataValue uniqueValue = ((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues[Idx];
+                       MTBRTCalibrationUniqueDataValue uniqueValue = (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues[Idx];
                        if(uniqueValue.Key =="MirrorPosition")
                        {
                             double value = 30.0;
@@ -444,13 +444,13 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            for (int list = 0; list < (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[]).Length; list ++)
+            for (int list = 0; list < m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList.Length; list ++)
             {
-                if((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[list] is MTBRTCalibrationListUniqueData)
+                if(m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[list] is MTBRTCalibrationListUniqueData)
                 {
-                    for(int Idx = 0 ; Idx < ((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues.Count; Idx ++)
+                    for(int Idx = 0 ; Idx < (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues.Count; Idx ++)
                     {
-                       MTBRTCalibrationUniqueDataValue uniqueValue = ((m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList as object[])[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues[Idx];
+                       MTBRTCalibrationUniqueDataValue uniqueValue = (m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationList[list] as MTBRTCalibrationListUniqueData).CalibrationUniqueDataValues[Idx];
                        if(uniqueValue.Key =="PlatePosition")
                        {
                             double value = 2800.0;
@@ -510,20 +510,20 @@ namespace ZENLELIO.MTB.MicControl
             if (newVersion == new Version(1, 0, 1, 0))
             {
                 int UniqueListIndex = -1;
-                if ((calibrationData.CalibrationList as object[]) == null)
+                if (calibrationData.CalibrationList == null)
                 {
                     calibrationData.CalibrationList = new Object[0];
                 }
                 // Reuses the first empty slot or the first existing unique-data list. Otherwise
                 // the array grows by one slot at the end.
-                for (int list = 0; list < (calibrationData.CalibrationList as object[]).Length; list ++)
+                for (int list = 0; list < calibrationData.CalibrationList.Length; list ++)
                 {
-                    if ((calibrationData.CalibrationList as object[])[list] == null)
+                    if (calibrationData.CalibrationList[list] == null)
                     {
                         UniqueListIndex = list;
                         break;
                     }
-                    if((calibrationData.CalibrationList as object[])[list] is MTBRTCalibrationListUniqueData)
+                    if(calibrationData.CalibrationList[list] is MTBRTCalibrationListUniqueData)
                     {
                         UniqueListIndex = list;
                         break;
@@ -532,10 +532,10 @@ namespace ZENLELIO.MTB.MicControl
 
                 if (UniqueListIndex == -1)
                 {
-                    Object[] array = new Object[(calibrationData.CalibrationList as object[]).Length + 1];
-                    for(int k= 0; k < (calibrationData.CalibrationList as object[]).Length; k ++)
+                    Object[] array = new Object[calibrationData.CalibrationList.Length + 1];
+                    for(int k= 0; k < calibrationData.CalibrationList.Length; k ++)
                     {
-                        array[k] = (calibrationData.CalibrationList as object[])[k];
+                        array[k] = calibrationData.CalibrationList[k];
                     }
 
                     calibrationData.CalibrationList = array;
@@ -548,7 +548,7 @@ namespace ZENLELIO.MTB.MicControl
                 uniqueList.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "MirrorPosition", Value = "30" });
                 uniqueList.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue() { Key = "PlatePosition", Value = "2800" });
 
-                (calibrationData.CalibrationList as object[])[UniqueListIndex] = uniqueList;
+                calibrationData.CalibrationList[UniqueListIndex] = uniqueList;
 
                 calibrationData.CalibrationInformation.StructureVersion = newVersion.ToString(4);
 
