@@ -436,7 +436,7 @@ namespace ZENLELIO.MTB.MicControl
 	        if (newVersion == new Version(1, 0, 1, 0))
 	        {
 	            int uniqueDataIndex = -1;
-	            // Okay, scheinbar gibt es noch kein UniqueVersion der CalibrationData => hinzufÃ¼gen
+	            // Okay, scheinbar gibt es noch kein UniqueVersion der CalibrationData => hinzufügen
 	            if (calibrationData.CalibrationList == null)
 	                calibrationData.CalibrationList = new object[] { };
 	            for (int i = 0; i < calibrationData.CalibrationList.Length; i++)
@@ -454,7 +454,7 @@ namespace ZENLELIO.MTB.MicControl
 	            }
 	            if (uniqueDataIndex == -1)
 	            {
-	                // Okay, noch nicht vorhanden  => hinzufÃ¼gen!
+	                // Okay, noch nicht vorhanden  => hinzufügen!
 	                object[] tmpArray = new object[calibrationData.CalibrationList.Length + 1];
 	                for (int i = 0; i < calibrationData.CalibrationList.Length; i++)
 	                    tmpArray[i] = calibrationData.CalibrationList[i];
@@ -493,7 +493,7 @@ namespace ZENLELIO.MTB.MicControl
 	        if (newVersion == new Version(1, 0, 2, 0))
 	        {
 	            int uniqueDataIndex = -1;
-	            // Okay, scheinbar gibt es noch kein UniqueVersion der CalibrationData => hinzufÃ¼gen
+	            // Okay, scheinbar gibt es noch kein UniqueVersion der CalibrationData => hinzufügen
 	            if (calibrationData.CalibrationList == null)
 	                calibrationData.CalibrationList = new object[] { };
 	            for (int i = 0; i < calibrationData.CalibrationList.Length; i++)
@@ -511,7 +511,7 @@ namespace ZENLELIO.MTB.MicControl
 	            }
 	            if (uniqueDataIndex == -1)
 	            {
-	                // Okay, noch nicht vorhanden  => hinzufÃ¼gen!
+	                // Okay, noch nicht vorhanden  => hinzufügen!
 	                object[] tmpArray = new object[calibrationData.CalibrationList.Length + 1];
 	                for (int i = 0; i < calibrationData.CalibrationList.Length; i++)
 	                    tmpArray[i] = calibrationData.CalibrationList[i];

@@ -480,7 +480,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
 
-            Version StandardCurrentVersion = new Version(1, 0, 1, 0);
+            Version StandardCurrentVersion = new Version(scanCalibVersionMajor, scanCalibVersionMinor, scanCalibVersionBuild, scanCalibVersionRevision);
 
             // Throws if the stored version string does not parse as a Version.
             Version WorkingVersion = new Version(this.m_AvailableCalibrations.AvailableCalibrations[m_CalcIdx].CalibrationInformation.StructureVersion);
